@@ -100,7 +100,7 @@ namespace MelbeBex.Common.External.Text
         public int CompareTo(Object obj)
         {
             Language other = (obj as Language);
-            return other.ToString().CompareTo(displayed);
+            return displayed.CompareTo(other.ToString());
         }
 
         public void InstallLanguage()
