@@ -39,6 +39,8 @@ namespace MelbeBex.Common
             // Normal is used.
             if (loglevels.Length > 0)
                 logLevel = loglevels[0];
+
+            PerformWriteLine(message, logLevel, frame.GetMethod());
         }
 
         [Conditional("DEBUG")]
@@ -56,14 +58,15 @@ namespace MelbeBex.Common
             {
                 if (frames.Length > 2 && frames[2].GetMethod().Name == "ciDebug")
                 {
+                    mb = frames[3].GetMethod();
                 }
                 else
                 {
+                    mb = frames[2].GetMethod();
                 }
             }
-            else
-            {
-            }
+
+            PerformWriteLine(message, logLevel, mb);
         }
 
         [Conditional("DEBUG")]
@@ -72,6 +75,8 @@ namespace MelbeBex.Common
             LogLevels logLevel = LogLevels.Normal;
             if (loglevels.Length > 0)
                 logLevel = loglevels[0];
+
+            PerformWriteLine(String.Empty, logLevel);
         }
 
 
@@ -83,6 +88,7 @@ namespace MelbeBex.Common
                 logLevel = loglevels[0];
 
             System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace(); // ctor                            
+            PerformWriteLine(message, logLevel, st.GetFrame(1).GetMethod(), st.GetFrame(2).GetMethod());
         }
 
         [Conditional("DEBUG")]
@@ -93,6 +99,7 @@ namespace MelbeBex.Common
                 logLevel = loglevels[0];
 
             System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace(); // ctor                            
+            PerformWriteLine(String.Empty, logLevel, st.GetFrame(1).GetMethod(), st.GetFrame(2).GetMethod());
         }
 
 
@@ -106,6 +113,7 @@ namespace MelbeBex.Common
             MethodBase method = frame.GetMethod();		
 
             message = DateTime.Now.ToLongTimeString() + " [" + ThreadName + "] [" + method.ReflectedType.Name + "." + method.Name + "] " + message;
+            Trace.WriteLine(message);
 		}
 		
 				
@@ -120,6 +128,7 @@ namespace MelbeBex.Common
                 
                 StackTrace st = new StackTrace();
                 MethodBase method = st.GetFrame(1).GetMethod();
+                PerformWriteLine(message, logLevel, method);
             }
 		}
         
@@ -162,6 +171,7 @@ namespace MelbeBex.Common
 
                     message = start + message;
                 }
+                Trace.WriteLine(message);
             }
         }
 
@@ -170,7 +180,7 @@ namespace MelbeBex.Common
 		/// </summary>
 		public static void WriteTrace(string message)
 		{
-			
+			Trace.WriteLine(message);
 		}
 	}
 }
