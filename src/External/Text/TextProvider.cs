@@ -28,7 +28,17 @@ namespace MelbeBex.Common.External.Text
         private DbConnection localTextConnectionENG = null;
         private DbCommand localTextCommandENG = null;
 
-        private const string centralDatabaseConnectionString = "Data Source=dbserver.example\\LABSQLSERVER;Initial Catalog=TextManager;Integrated Security=false;User ID=TextManager;Password=<password>;Connect Timeout=30;";
+        /// <summary>
+        /// The environment variable TEXTMANAGER_CONNECTIONSTRING when it is set, else the central server.
+        /// </summary>
+        private static string centralDatabaseConnectionString
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable("TEXTMANAGER_CONNECTIONSTRING")
+                    ?? "Data Source=dbserver.example\\LABSQLSERVER;Initial Catalog=TextManager;Integrated Security=false;User ID=TextManager;Password=<password>;Connect Timeout=30;";
+            }
+        }
 
         private object dbLock = "dbLock";
 
