@@ -68,8 +68,7 @@ namespace MelbeBex.Common.Tests
         public CentralTextTests(TextServerFixture server, TextDatabases dbs)
         {
             this.server = server;
-            provider.UseCentralTextDB = false;
-            Assert.True(provider.SetupCompactEdition(TextDatabases.Release, dbs.Main, dbs.Eng));
+            dbs.Reset();
             Environment.SetEnvironmentVariable("TEXTMANAGER_CONNECTIONSTRING", server.ConnectionString);
         }
 

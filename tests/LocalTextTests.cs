@@ -26,6 +26,13 @@ namespace MelbeBex.Common.Tests
             Directory.CreateDirectory(Folder);
             Main = Create("SWE.sdf", new Dictionary<Int32, String> { { 1, "Hej" }, { 2, "Svensk text" }, { 5, "" } });
             Eng = Create("ENG.sdf", new Dictionary<Int32, String> { { 1, "Hello" }, { 3, "English only" } });
+        }
+
+        /// <summary>
+        /// Puts the singleton back on these two databases, with no extra texts and no logging.
+        /// </summary>
+        public void Reset()
+        {
             TextProvider.Instance.UseCentralTextDB = false;
             TextProvider.Instance.LoadExtraTexts(null);
             TextProvider.Instance.EnableLoggingOfNotFoundTexts(false, Path.Combine(Folder, "notfound.log"));
@@ -65,8 +72,7 @@ namespace MelbeBex.Common.Tests
         public LocalTextTests(TextDatabases dbs)
         {
             this.dbs = dbs;
-            provider.LoadExtraTexts(null);
-            Assert.True(provider.SetupCompactEdition(TextDatabases.Release, dbs.Main, dbs.Eng));
+            dbs.Reset();
         }
 
         [Theory]

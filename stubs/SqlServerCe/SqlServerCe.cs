@@ -10,7 +10,6 @@ namespace System.Data.SqlServerCe
 {
     public enum ResultSetOptions
     {
-        None = 0,
         Updatable = 1
     }
 
