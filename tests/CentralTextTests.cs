@@ -113,12 +113,21 @@ namespace MelbeBex.Common.Tests
             List<Language> languages = provider.GetAllLanguagesFromCentralDB();
 
             Assert.Equal(new[] { "SWE 1 Svenska", "ENG 4 English" }, languages.Select(l => l.Code + " " + l.LanguageId + " " + l));
+
+            // A pool of one connection runs out on the second call when the first keeps its connection.
+            Environment.SetEnvironmentVariable("TEXTMANAGER_CONNECTIONSTRING", server.ConnectionString + ";Max Pool Size=1;Application Name=Languages");
+            provider.GetAllLanguagesFromCentralDB();
+            Assert.Equal(2, provider.GetAllLanguagesFromCentralDB().Count);
         }
 
         [Fact]
         public void GetTestiskaKeepsTheFirstRowOfAnId()
         {
             Assert.Equal(new Dictionary<Int32, String> { { 10, "Test SWE" } }, provider.GetTestiska());
+
+            Environment.SetEnvironmentVariable("TEXTMANAGER_CONNECTIONSTRING", server.ConnectionString + ";Max Pool Size=1;Application Name=Testiska");
+            provider.GetTestiska();
+            Assert.Single(provider.GetTestiska());
         }
     }
 }

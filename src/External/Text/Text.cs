@@ -100,7 +100,7 @@ namespace MelbeBex.Common.External.Text
         public int CompareTo(Object obj)
         {
             Language other = (obj as Language);
-            return displayed.CompareTo(other.ToString());
+            return displayed.CompareTo(other == null ? null : other.ToString());
         }
 
         public void InstallLanguage()

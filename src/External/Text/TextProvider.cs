@@ -20,6 +20,7 @@ namespace MelbeBex.Common.External.Text
     public class TextProvider : IDisposable
     {
         private static TextProvider instance = null;
+        private static readonly object instanceLock = new object();
 
         private string version = string.Empty;
         private SqlConnection centralTextConnection = null;
@@ -99,8 +100,9 @@ namespace MelbeBex.Common.External.Text
         }
         public static TextProvider GetInstance()
         {
-            if (instance == null)
-                instance = new TextProvider();
+            lock (instanceLock)
+                if (instance == null)
+                    instance = new TextProvider();
             return instance;
         }
 
@@ -108,8 +110,9 @@ namespace MelbeBex.Common.External.Text
         {
             get
             {
-                if (instance == null)
-                    instance = new TextProvider();
+                lock (instanceLock)
+                    if (instance == null)
+                        instance = new TextProvider();
                 return instance;
             }
         }
@@ -186,7 +189,9 @@ namespace MelbeBex.Common.External.Text
             catch (Exception exc)
             {
                 CSDebug.WriteTrace(exc.Message);
-                // Error while connecting to the version specified.
+                // Error while connecting to the version specified. Whatever did open is closed again.
+                DisconnectTextSDF();
+                DisconnectTextSDFENG();
                 return false;
             }
             // Reached only when both databases opened; on failure the flag stays false.
@@ -378,35 +383,38 @@ namespace MelbeBex.Common.External.Text
         public Dictionary<int, string> GetTextsAndIDs(string searchFor, bool exactSearch)
         {
             Dictionary<int, string> queriedTexts = new Dictionary<int, string>();
-            try
+            lock (dbLock)
             {
-                // Searches only the main local database and reads the id from column 0 and the
-                // value from column 1.
-                localTextCommand.Parameters.Clear();
-                if (exactSearch)
+                try
                 {
-                    localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value = @search";
-                    localTextCommand.Parameters.Add(new SqlCeParameter("search", searchFor));
-                }
-                else
-                {
-                    localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value LIKE @search";
-                    // Matches the term anywhere in the value, e.g. "ab" becomes "%ab%". A % or _
-                    // inside searchFor also acts as a wildcard.
-                    localTextCommand.Parameters.Add(new SqlCeParameter("search", "%" + searchFor + "%"));
-                }
-
-                using (var dataReader = localTextCommand.ExecuteReader())
-                    while (dataReader.Read())
+                    // Searches only the main local database and reads the id from column 0 and the
+                    // value from column 1.
+                    localTextCommand.Parameters.Clear();
+                    if (exactSearch)
                     {
-                        // A duplicate id throws from Add; the catch then returns the texts
-                        // collected so far.
-                        queriedTexts.Add(dataReader.GetInt32(0), dataReader.GetString(1));
+                        localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value = @search";
+                        localTextCommand.Parameters.Add(new SqlCeParameter("search", searchFor));
                     }
-            }
-            catch (Exception e)
-            {
-                CSDebug.WriteTrace(e.Message);
+                    else
+                    {
+                        localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value LIKE @search";
+                        // Matches the term anywhere in the value, e.g. "ab" becomes "%ab%". A % or _
+                        // inside searchFor also acts as a wildcard.
+                        localTextCommand.Parameters.Add(new SqlCeParameter("search", "%" + searchFor + "%"));
+                    }
+
+                    using (var dataReader = localTextCommand.ExecuteReader())
+                        while (dataReader.Read())
+                        {
+                            // A duplicate id throws from Add; the catch then returns the texts
+                            // collected so far.
+                            queriedTexts.Add(dataReader.GetInt32(0), dataReader.GetString(1));
+                        }
+                }
+                catch (Exception e)
+                {
+                    CSDebug.WriteTrace(e.Message);
+                }
             }
             return queriedTexts;
         }
@@ -459,19 +467,25 @@ namespace MelbeBex.Common.External.Text
             }
             else
             {
-                DbCommand activeCommand = localTextCommand;
-                // Language 4 reads the ENG database, and every other id reads the main database.
-                // includeDevelopmentTexts has no effect locally.
-                if (language_id == 4)
+                lock (dbLock)
                 {
-                    activeCommand = localTextCommandENG;
-                }
-                activeCommand.CommandText = "SELECT * FROM Texts";
-                using (var dataReader = activeCommand.ExecuteReader())
-                    while (dataReader.Read())
+                    DbCommand activeCommand = localTextCommand;
+                    // Language 4 reads the ENG database, and every other id reads the main database.
+                    // includeDevelopmentTexts has no effect locally.
+                    if (language_id == 4)
                     {
-                        texts.Add(dataReader.GetInt32(0), dataReader.GetString(1));
+                        activeCommand = localTextCommandENG;
                     }
+                    // Before SetupCompactEdition there is no command, and no texts are returned.
+                    if (activeCommand == null)
+                        return texts;
+                    activeCommand.CommandText = "SELECT * FROM Texts";
+                    using (var dataReader = activeCommand.ExecuteReader())
+                        while (dataReader.Read())
+                        {
+                            texts.Add(dataReader.GetInt32(0), dataReader.GetString(1));
+                        }
+                }
             }
             return texts;
         }
@@ -604,13 +618,15 @@ namespace MelbeBex.Common.External.Text
         {
             List<Language> listOfLangs = new List<Language>();
 
-            SqlConnection tmpCentralTextConn = new SqlConnection(centralDatabaseConnectionString);
-            tmpCentralTextConn.Open();
-            SqlCommand comm = new SqlCommand("LanguageSelect", tmpCentralTextConn);
-            comm.CommandType = CommandType.StoredProcedure;
-            using (SqlDataReader dataReader = comm.ExecuteReader())
-                while (dataReader.Read())                    
-                    listOfLangs.Add(new Language(dataReader["LanguageShort"].ToString(), dataReader.GetInt32(0), dataReader["Language"].ToString(), "", "", ""));
+            using (SqlConnection tmpCentralTextConn = new SqlConnection(centralDatabaseConnectionString))
+            {
+                tmpCentralTextConn.Open();
+                SqlCommand comm = new SqlCommand("LanguageSelect", tmpCentralTextConn);
+                comm.CommandType = CommandType.StoredProcedure;
+                using (SqlDataReader dataReader = comm.ExecuteReader())
+                    while (dataReader.Read())                    
+                        listOfLangs.Add(new Language(dataReader["LanguageShort"].ToString(), dataReader.GetInt32(0), dataReader["Language"].ToString(), "", "", ""));
+            }
             return listOfLangs;
         }
 
@@ -624,10 +640,10 @@ namespace MelbeBex.Common.External.Text
         public Dictionary<int, string> GetTestiska()
         {
             Dictionary<int, string> textsR = new Dictionary<int, string>();
-            SqlConnection tmpCentralTextConn = new SqlConnection(centralDatabaseConnectionString);
-            tmpCentralTextConn.Open();
+            using (SqlConnection tmpCentralTextConn = new SqlConnection(centralDatabaseConnectionString))
             using (SqlCommand comm = new SqlCommand("GetTestiska", tmpCentralTextConn))
             {
+                tmpCentralTextConn.Open();
                 comm.CommandType = CommandType.StoredProcedure;
                 // Allows the procedure up to 300 seconds instead of the default command timeout.
                 comm.CommandTimeout = 300;
