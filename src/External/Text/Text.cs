@@ -26,7 +26,7 @@ namespace MelbeBex.Common.External.Text
 
         private String code;
         private String displayed;
-        private String path;
+        private String serialHelpPath;
         private String sourcePath;
         private String pathToSDFs;
         private Int32 id;
@@ -37,7 +37,7 @@ namespace MelbeBex.Common.External.Text
             this.code = code;
             this.id = id;
             displayed = display;
-            path = serialHelpPath;
+            this.serialHelpPath = serialHelpPath;
             // For example, basepath "C:\src" and code "DEU" give "C:\src\DEU.sdf".
             sourcePath = Path.Combine(basepath, code + SourceFileExtension);
             this.pathToSDFs = pathToSDFs;

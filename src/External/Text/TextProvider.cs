@@ -260,14 +260,14 @@ namespace MelbeBex.Common.External.Text
                         // Stays true when the main database returns a row. It is set to false only
                         // when the id has no row there, and only that case falls back to the ENG
                         // database.
-                        bool swedishTextNotFound = true;
+                        bool mainTextFound = true;
                         using (DbDataReader textReader = localTextCommand.ExecuteReader())
                             if (textReader.Read())
                                 resultText = textReader.GetString(0);
                             else
-                                swedishTextNotFound = false;
+                                mainTextFound = false;
 
-                        if (!swedishTextNotFound)
+                        if (!mainTextFound)
                             resultText = GetTextENG(id);
 
                         // An empty result covers an id missing from both databases, a stored empty
@@ -639,7 +639,7 @@ namespace MelbeBex.Common.External.Text
 
         public Dictionary<int, string> GetTestiska()
         {
-            Dictionary<int, string> textsR = new Dictionary<int, string>();
+            Dictionary<int, string> texts = new Dictionary<int, string>();
             using (SqlConnection tmpCentralTextConn = new SqlConnection(centralDatabaseConnectionString))
             using (SqlCommand comm = new SqlCommand("GetTestiska", tmpCentralTextConn))
             {
@@ -651,12 +651,12 @@ namespace MelbeBex.Common.External.Text
                     while (dataReader.Read())
                     {
                         // When an id repeats, the first row read is kept.
-                        if (!textsR.ContainsKey(dataReader.GetInt32(0)))
-                            textsR.Add(dataReader.GetInt32(0), dataReader.GetString(1));
+                        if (!texts.ContainsKey(dataReader.GetInt32(0)))
+                            texts.Add(dataReader.GetInt32(0), dataReader.GetString(1));
                     }
             }
 
-            return textsR;
+            return texts;
         }
     }
 }
