@@ -87,7 +87,7 @@ namespace MelbeBex.Common
             if (loglevels.Length > 0)
                 logLevel = loglevels[0];
 
-            System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace(); // ctor                            
+            System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace();
             PerformWriteLine(message, logLevel, st.GetFrame(1).GetMethod(), st.GetFrame(2).GetMethod());
         }
 
@@ -98,7 +98,7 @@ namespace MelbeBex.Common
             if (loglevels.Length > 0)
                 logLevel = loglevels[0];
 
-            System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace(); // ctor                            
+            System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace();
             PerformWriteLine(String.Empty, logLevel, st.GetFrame(1).GetMethod(), st.GetFrame(2).GetMethod());
         }
 
@@ -107,7 +107,7 @@ namespace MelbeBex.Common
 		[Conditional("DEBUG")]	
 		public static void Write(string message)			
 		{
-            StackTrace st = new StackTrace(); // ctor			
+            StackTrace st = new StackTrace();
             // Frame 1 is the caller of Write.
             StackFrame frame = st.GetFrame(1);
             MethodBase method = frame.GetMethod();		

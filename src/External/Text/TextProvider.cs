@@ -129,7 +129,7 @@ namespace MelbeBex.Common.External.Text
             try
             {
                 // Only a missing or Closed connection is replaced; any other state is kept as is.
-                if (centralTextConnection == null || centralTextConnection.State == System.Data.ConnectionState.Closed)
+                if (centralTextConnection == null || centralTextConnection.State == ConnectionState.Closed)
                 {
                     centralTextConnection = new SqlConnection(centralDatabaseConnectionString);
                     centralTextConnection.Open();
@@ -147,7 +147,7 @@ namespace MelbeBex.Common.External.Text
          * */
         public bool AllowsVersion(string version)
         {
-            return MelbeBex.Common.External.Security.PasswordProvider.SupportsVersion(version);
+            return PasswordProvider.SupportsVersion(version);
         }
 
         /**
@@ -252,8 +252,7 @@ namespace MelbeBex.Common.External.Text
 
                         
                         string resultText = string.Empty;
-                        string commandText = "SELECT Value FROM Texts WHERE ID=@id";
-                        localTextCommand.CommandText = commandText;
+                        localTextCommand.CommandText = "SELECT Value FROM Texts WHERE ID=@id";
                         localTextCommand.Parameters.Clear();
                         localTextCommand.Parameters.Add(new SqlCeParameter("id", id.ToString()));
                         
@@ -331,8 +330,7 @@ namespace MelbeBex.Common.External.Text
                     if (localTextCommandENG == null)
                         return "";
 
-                    string commandText = "SELECT Value FROM Texts WHERE ID=@id";
-                    localTextCommandENG.CommandText = commandText;
+                    localTextCommandENG.CommandText = "SELECT Value FROM Texts WHERE ID=@id";
                     localTextCommandENG.Parameters.Clear();
                     localTextCommandENG.Parameters.Add(new SqlCeParameter("id", id.ToString()));
 
