@@ -110,10 +110,7 @@ namespace MelbeBex.Common.External.Text
         {
             get
             {
-                lock (instanceLock)
-                    if (instance == null)
-                        instance = new TextProvider();
-                return instance;
+                return GetInstance();
             }
         }
 
